@@ -65,7 +65,7 @@ namespace Trame
 
             Load += async (s, e) =>
             {
-                if (Program.StartInTray) Hide();  // la fenêtre prépare son moteur mais reste cachée
+                if (Program.StartInTray) BeginInvoke(new Action(Hide));  // la fenêtre prépare son moteur mais reste cachée (après Show, qui la rend visible au sortir de Load)
                 try
                 {
                     string data = Path.Combine(Program.DataDir, "WebView2");
