@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -20,7 +21,7 @@ namespace Trame.Tests
     // sur 127.0.0.1, un thread d'interface qui fait tourner les fenêtres, et ce que la page reçoit.
     static class Harness
     {
-        public static readonly string Temp = Path.Combine(Path.GetTempPath(), "trame-tests-" + Process.GetCurrentProcess().Id);
+        public static readonly string Temp = Path.Combine(Path.GetTempPath(), "trame-tests");
         public static readonly Dictionary<string, Func<byte[]>> Site = new Dictionary<string, Func<byte[]>>();
         static readonly StringWriter output = new StringWriter();
         static readonly TextWriter console = TextWriter.Synchronized(output);
@@ -31,6 +32,7 @@ namespace Trame.Tests
         static Harness()
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
+            if (Directory.Exists(Temp)) Directory.Delete(Temp, true);   // ce qu'a laissé la série précédente
             Directory.CreateDirectory(Path.Combine(Program.DataDir, "ffmpeg"));
             Sh("ln", "-sf /usr/bin/ffmpeg \"" + Path.Combine(Program.DataDir, "ffmpeg", "ffmpeg.exe") + "\"");
             Sh("ln", "-sf /usr/bin/ffprobe \"" + Path.Combine(Program.DataDir, "ffmpeg", "ffprobe.exe") + "\"");
@@ -42,6 +44,7 @@ namespace Trame.Tests
             var http = new HttpListener();
             http.Prefixes.Add(Program.Origin + "/");
             http.Start();
+            Site["/"] = () => new byte[0];
             new Thread(() => { while (true) { var rq = http.GetContext(); ThreadPool.QueueUserWorkItem(_ => Answer(rq)); } }) { IsBackground = true }.Start();
 
             Program.ShowSignal = new EventWaitHandle(false, EventResetMode.AutoReset);
@@ -55,10 +58,13 @@ namespace Trame.Tests
             ui = c;
         }
 
+        /// <summary>Appelé par chaque classe de tests avant tout : le dossier de données et l'origine sont alors en place.</summary>
+        public static void Ready() { }
+
         static void Answer(HttpListenerContext c)
         {
             Func<byte[]> f;
-            byte[] body = Site.TryGetValue(c.Request.Url.AbsolutePath, out f) ? f() : c.Request.Url.AbsolutePath == "/" ? new byte[0] : null;
+            byte[] body = Site.TryGetValue(c.Request.Url.AbsolutePath, out f) ? f() : null;
             c.Response.StatusCode = body == null ? 404 : 200;
             if (body != null && c.Request.HttpMethod != "HEAD") c.Response.OutputStream.Write(body, 0, body.Length);
             c.Response.Close();
@@ -107,14 +113,14 @@ namespace Trame.Tests
         public static int Mark { get { return Lines().Length - 1; } }   // la dernière ligne est encore vide
         static string[] Lines() { lock (console) return output.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.None); }
 
-        /// <summary>Attend qu'une ligne écrite après la marque vérifie la condition, et la rend avec les suivantes.</summary>
+        /// <summary>Attend qu'une ligne écrite après la marque vérifie la condition ; rend les lignes écrites jusqu'à elle.</summary>
         public static string[] Wait(int mark, Func<string, bool> match, int seconds = 20)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (DateTime.Now < end)
             {
                 var l = Lines();
-                for (int i = mark; i < l.Length; i++) if (match(l[i])) return l.Skip(i).ToArray();
+                for (int i = mark; i < l.Length; i++) if (match(l[i])) return l.Skip(mark).Take(i - mark + 1).ToArray();
                 Thread.Sleep(30);
             }
             throw new TimeoutException("rien reçu qui convienne ; dernières lignes :\n" + string.Join("\n", Lines().Skip(mark).Take(20)));
@@ -191,12 +197,18 @@ namespace Trame.Tests
             return Wait(mark, match);
         }
 
+        /// <summary>Une requête de la page vers ORIGIN/local/KEY : la réponse imprimée, jusqu'à son nombre d'octets.</summary>
+        public static string[] Get(string key, string range = "")
+        {
+            return Play(Window, "GET " + Program.Origin + "/local/" + key + " " + range, l => Regex.IsMatch(l, @"^\d+ bytes$"));
+        }
+
         /// <summary>Une commande du pont : la réponse de Trame, désérialisée.</summary>
         public static Dictionary<string, object> Ask(string cmd, object args = null, MainForm form = null)
         {
             int id = Interlocked.Increment(ref lastId);
             string prefix = "{\"id\":" + id + ",";
-            string line = Play(form ?? Window, json.Serialize(new { id, cmd, args }), l => l.StartsWith(prefix))[0];
+            string line = Play(form ?? Window, json.Serialize(new { id, cmd, args }), l => l.StartsWith(prefix)).Last();
             return json.Deserialize<Dictionary<string, object>>(line);
         }
 

@@ -15,6 +15,8 @@ namespace Trame.Tests
     // Un test par travail de shared/jobs.md, à travers MainForm et la page jouée par le remplaçant de WebView2.
     public class JobTests
     {
+        public JobTests() { Ready(); }
+
         static List<Dictionary<string, object>> Files(Dictionary<string, object> scan)
         {
             return ((ArrayList)scan["files"]).Cast<Dictionary<string, object>>().ToList();
@@ -25,9 +27,7 @@ namespace Trame.Tests
         {
             int mark = Mark;
             var form = Open();
-            var seen = Wait(mark, l => l.StartsWith("cleared "));
-            Assert.Equal("cleared DiskCache, ServiceWorkers", seen[0]);
-            Assert.Equal("navigated " + Program.Origin + "/?app=windows", seen[1]);
+            Assert.Equal(new[] { "cleared DiskCache, ServiceWorkers", "navigated " + Program.Origin + "/?app=windows" }, Wait(mark, l => l.StartsWith("navigated ")));
             Assert.True(Ui(() => form.Visible && form.Text == "Trame"));
             Menu(form, "Quitter Trame");
         }
@@ -101,10 +101,10 @@ namespace Trame.Tests
             string path = Path.Combine(Temp, "gros.mp4");
             File.WriteAllBytes(path, new byte[5 << 20]);
             Library.Set("gros", path);
-            var seen = Play(Window, "GET " + Program.Origin + "/local/gros bytes=100-", l => l.StartsWith("206 "));
+            var seen = Get("gros", "bytes=100-");
             Assert.Contains("Content-Range: bytes 100-4194403/5242880", seen);
             Assert.Contains("4194304 bytes", seen);
-            Assert.Equal("404 Not Found", Play(Window, "GET " + Program.Origin + "/local/rien", l => l.StartsWith("404"))[0]);
+            Assert.Equal("404 Not Found", Get("rien")[0]);
         }
 
         [Fact]
@@ -152,12 +152,12 @@ namespace Trame.Tests
             Result("storeDone", new { key = "film-1", size = 6, mime = "video/webm" });
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, File.ReadAllBytes(Path.Combine(Library.CopiesDir, "film-1.webm")));
             Assert.Contains("film-1", ((ArrayList)Result("copies")["keys"]).Cast<string>());
-            var seen = Play(Window, "GET " + Program.Origin + "/local/film-1", l => l.StartsWith("200 "));
+            var seen = Get("film-1");
             Assert.Contains("6 bytes", seen);
             Assert.True(Convert.ToInt64(Result("freeSpace")["bytes"]) > 0);
             Result("dropCopy", new { key = "film-1" });
             Assert.DoesNotContain("film-1", ((ArrayList)Result("copies")["keys"]).Cast<string>());
-            Assert.Equal("404 Not Found", Play(Window, "GET " + Program.Origin + "/local/film-1", l => l.StartsWith("404"))[0]);
+            Assert.Equal("404 Not Found", Get("film-1")[0]);
         }
 
         [Fact]
@@ -177,6 +177,7 @@ namespace Trame.Tests
                 mp4.Write(chunk, 0, chunk.Length);
             }
             Assert.Equal(size, mp4.Length);
+            Assert.Equal("Lecture invalide", Error("stampRead", new { job, offset = size, length = 10 }));
             File.WriteAllBytes(Path.Combine(Temp, "signee.mp4"), mp4.ToArray());
             string probe = Sh("ffprobe", "-v error -show_entries stream=codec_name,width,height:format=duration -of compact \"" + Path.Combine(Temp, "signee.mp4") + "\"");
             Assert.Contains("codec_name=h264|width=160|height=160", probe);
@@ -205,7 +206,7 @@ namespace Trame.Tests
             Dialog("Open", solo);
             var r = (Dictionary<string, object>)(await reply)["result"];
             Assert.Equal(new object[] { Library.KeyOf(solo), "Solo.mp4", (int)new FileInfo(solo).Length, "video/mp4" }, new[] { r["key"], r["name"], r["size"], r["mime"] });
-            Assert.Contains((int)new FileInfo(solo).Length + " bytes", Play(Window, "GET " + Program.Origin + "/local/" + r["key"], l => l.StartsWith("200 ")));
+            Assert.Contains((int)new FileInfo(solo).Length + " bytes", Get((string)r["key"]));
         }
 
         [Fact]
@@ -239,7 +240,7 @@ namespace Trame.Tests
             var tracks = files.Where(f => (string)f["name"] == "Duo.mkv").ToList();
             Assert.Equal(new[] { "fre", "eng" }, tracks.Select(t => t["lang"]));
             Assert.All(tracks, t => Assert.Contains("Bonjour", (string)((Dictionary<string, object>)((ArrayList)t["subs"])[0])["text"]));
-            Assert.Equal("200 OK", Play(Window, "GET " + Program.Origin + "/local/" + tracks[1]["key"], l => l.StartsWith("200 ") || l.StartsWith("404 "))[0]);
+            Assert.Equal("200 OK", Get((string)tracks[1]["key"])[0]);
             Assert.Equal(Library.KeyOf(solo), files.Single(f => (string)f["name"] == "Solo.mp4")["key"]);
         }
 

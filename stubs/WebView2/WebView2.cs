@@ -185,7 +185,7 @@ namespace Microsoft.Web.WebView2.Core
             string rest = w.Length > 1 ? w[1].Trim() : "";
             switch (w[0])
             {
-                case "GET": Get(rest.Split(' ')[0], rest.Contains(" ") ? rest.Substring(rest.IndexOf(' ') + 1).Trim() : null); break;
+                case "GET": { string[] g = rest.Split(new[] { ' ' }, 2); Get(g[0], g.Length > 1 ? g[1].Trim() : null); break; }
                 case "navigate": Navigate(rest); break;
                 case "open":
                 {
