@@ -158,7 +158,7 @@ namespace Trame.Tests
         {
             string path = Path.Combine(Temp, name);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            if (!File.Exists(path)) Sh("ffmpeg", "-v error -y " + args + " \"" + path + "\"");
+            Sh("ffmpeg", "-v error -y " + args + " \"" + path + "\"");
             return path;
         }
 
