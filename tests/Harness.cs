@@ -120,7 +120,7 @@ namespace Trame.Tests
             while (DateTime.Now < end)
             {
                 var l = Lines();
-                for (int i = mark; i < l.Length; i++) if (match(l[i])) return l.Skip(mark).Take(i - mark + 1).ToArray();
+                for (int i = mark; i < l.Length - 1; i++) if (match(l[i])) return l.Skip(mark).Take(i - mark + 1).ToArray();
                 Thread.Sleep(30);
             }
             throw new TimeoutException("rien reçu qui convienne ; dernières lignes :\n" + string.Join("\n", Lines().Skip(mark).Take(20)));
@@ -189,11 +189,14 @@ namespace Trame.Tests
         static MainForm shared;
         public static MainForm Window { get { return shared ?? (shared = Open()); } }
 
-        /// <summary>Ce que fait la page : une action du remplaçant de WebView2, jouée sur le thread de la fenêtre.</summary>
-        public static string[] Play(MainForm form, string action, Func<string, bool> match)
+        /// <summary>Ce que fait la page : une action du remplaçant de WebView2, jouée sur le thread de la fenêtre ;
+        /// sans condition, on attend qu'elle soit jouée, sinon qu'une ligne écrite la vérifie.</summary>
+        public static string[] Play(MainForm form, string action, Func<string, bool> match = null)
         {
             int mark = Mark;
-            form.BeginInvoke(new Action(() => ((WebView2)form.Controls[0]).CoreWebView2.Play(action)));
+            Action play = () => ((WebView2)form.Controls[0]).CoreWebView2.Play(action);
+            if (match == null) { form.Invoke(play); return null; }
+            form.BeginInvoke(play);
             return Wait(mark, match);
         }
 

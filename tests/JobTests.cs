@@ -74,25 +74,25 @@ namespace Trame.Tests
             int mark = Mark;
             Key(form, Keys.F5);
             Wait(mark, l => l.StartsWith("navigated "));
-            Play(form, "title Films", l => true);
+            Play(form, "title Films");
             Assert.Equal("Films", Ui(() => form.Text));
-            Play(form, "title", l => true);
+            Play(form, "title");
             Assert.Equal("Trame", Ui(() => form.Text));
         }
 
         [Fact]
         public void OtherSites_OpenOutside()
         {
-            Assert.Equal("cancelled http://ailleurs.example/film", Play(Window, "navigate http://ailleurs.example/film", l => l.EndsWith("/film"))[0]);
-            Assert.Equal("new window handled https://ailleurs.example/", Play(Window, "open https://ailleurs.example/", l => l.StartsWith("new window"))[0]);
-            Assert.Equal("navigated " + Program.Origin + "/films", Play(Window, "navigate " + Program.Origin + "/films", l => l.EndsWith("/films"))[0]);
+            Assert.Equal("cancelled http://ailleurs.example/film", Play(Window, "navigate http://ailleurs.example/film", l => l.EndsWith("/film")).Last());
+            Assert.Equal("new window handled https://ailleurs.example/", Play(Window, "open https://ailleurs.example/", l => l.StartsWith("new window")).Last());
+            Assert.Equal("navigated " + Program.Origin + "/films", Play(Window, "navigate " + Program.Origin + "/films", l => l.EndsWith("/films")).Last());
         }
 
         [Fact]
         public void Microphone_OnlyForTheSite()
         {
-            Assert.Equal("microphone Allow " + Program.Origin + "/salon", Play(Window, "microphone " + Program.Origin + "/salon", l => l.StartsWith("microphone"))[0]);
-            Assert.Equal("microphone Default https://ailleurs.example/", Play(Window, "microphone https://ailleurs.example/", l => l.StartsWith("microphone"))[0]);
+            Assert.Equal("microphone Allow " + Program.Origin + "/salon", Play(Window, "microphone " + Program.Origin + "/salon", l => l.StartsWith("microphone")).Last());
+            Assert.Equal("microphone Default https://ailleurs.example/", Play(Window, "microphone https://ailleurs.example/", l => l.StartsWith("microphone")).Last());
         }
 
         [Fact]

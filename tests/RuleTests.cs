@@ -78,10 +78,10 @@ namespace Trame.Tests
         public void Window_PageFullScreenHoldsEscape()
         {
             var form = Window;
-            Play(form, "fullscreen on", l => true);
+            Play(form, "fullscreen on");
             Key(form, Keys.Escape);
             Assert.Equal(FormBorderStyle.None, Ui(() => form.FormBorderStyle));
-            Play(form, "fullscreen off", l => true);
+            Play(form, "fullscreen off");
             Assert.Equal(FormBorderStyle.Sizable, Ui(() => form.FormBorderStyle));
         }
 
