@@ -215,6 +215,15 @@ namespace Trame.Tests
             return json.Deserialize<Dictionary<string, object>>(line);
         }
 
+        /// <summary>Les clés des copies hors ligne, comme la page les reçoit.</summary>
+        public static string[] Copies() { return ((System.Collections.ArrayList)Result("copies")["keys"]).Cast<string>().ToArray(); }
+
+        /// <summary>Trame lancé avec ces arguments (Program.Main), une copie étant déjà ouverte.</summary>
+        public static void Main(params string[] args)
+        {
+            typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args });
+        }
+
         public static Dictionary<string, object> Result(string cmd, object args = null)
         {
             var r = Ask(cmd, args);

@@ -40,7 +40,7 @@ namespace Trame.Tests
             var form = Open();
             Program.StartInTray = false;
             Assert.False(Ui(() => form.Visible));
-            typeof(Program).GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+            Main();
             Until(() => Ui(() => form.Visible), 10);
             Menu(form, "Quitter Trame");
         }
@@ -151,12 +151,12 @@ namespace Trame.Tests
             Result("storeChunk", new { key = "film-1", offset = 0, data = Convert.ToBase64String(new byte[] { 1, 2, 3 }) });
             Result("storeDone", new { key = "film-1", size = 6, mime = "video/webm" });
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6 }, File.ReadAllBytes(Path.Combine(Library.CopiesDir, "film-1.webm")));
-            Assert.Contains("film-1", ((ArrayList)Result("copies")["keys"]).Cast<string>());
+            Assert.Contains("film-1", Copies());
             var seen = Get("film-1");
             Assert.Contains("6 bytes", seen);
             Assert.True(Convert.ToInt64(Result("freeSpace")["bytes"]) > 0);
             Result("dropCopy", new { key = "film-1" });
-            Assert.DoesNotContain("film-1", ((ArrayList)Result("copies")["keys"]).Cast<string>());
+            Assert.DoesNotContain("film-1", Copies());
             Assert.Equal("404 Not Found", Get("film-1")[0]);
         }
 
@@ -166,7 +166,7 @@ namespace Trame.Tests
             Site["/film.mp4"] = () => File.ReadAllBytes(Path.Combine(Films, "Solo.mp4"));
             string png = Convert.ToBase64String(File.ReadAllBytes(Video("signature.png", "-f lavfi -i color=c=red:s=64x32 -frames:v 1")));
             string job = (string)Result("stampStart", new { url = Program.Origin + "/film.mp4", png, width = 160, height = 160, vkbps = 300, start = 0.5, duration = 1.5 })["job"];
-            Until(() => (string)Result("stampStatus", new { job })["phase"] != "download" && (string)Result("stampStatus", new { job })["phase"] != "encode");
+            Until(() => { var phase = (string)Result("stampStatus", new { job })["phase"]; return phase != "download" && phase != "encode"; });
             var status = Result("stampStatus", new { job });
             Assert.Equal("done", status["phase"]);
             long size = Convert.ToInt64(status["size"]);

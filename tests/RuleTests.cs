@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -39,7 +37,7 @@ namespace Trame.Tests
             Assert.Equal("Identifiant invalide", Error("storeBegin", new { key = "../film", size = 1 }));
             Result("storeBegin", new { key = "film-2", size = 4 });
             Result("storeChunk", new { key = "film-2", offset = 0, data = Convert.ToBase64String(new byte[3]) });
-            Assert.DoesNotContain("film-2", ((ArrayList)Result("copies")["keys"]).Cast<string>());
+            Assert.DoesNotContain("film-2", Copies());
             Assert.Equal("Copie incomplète", Error("storeDone", new { key = "film-2", size = 4, mime = "video/x-matroska" }));
             Result("storeDone", new { key = "film-2", size = 3, mime = "application/octet-stream" });
             Assert.True(File.Exists(Path.Combine(Library.CopiesDir, "film-2.mp4")));
@@ -109,7 +107,7 @@ namespace Trame.Tests
             var signal = Program.ShowSignal;
             using (new EventWaitHandle(false, EventResetMode.AutoReset, "Trame-Show-" + Environment.UserName + "ab"))
             {
-                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "--url=http://films.example:8080/", "--profile=a-b", "--tray" } });
+                Main("--url=http://films.example:8080/", "--profile=a-b", "--tray");
                 Assert.Equal("http://films.example:8080", Program.Origin);
                 Assert.True(Program.StartInTray);
                 Assert.Equal("Trame-ab", Path.GetFileName(Program.DataDir));
