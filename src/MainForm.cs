@@ -93,7 +93,7 @@ namespace Trame
                         Uri u;
                         if (Uri.TryCreate(a.Uri, UriKind.Absolute, out u) &&
                             (u.Scheme == "http" || u.Scheme == "https") &&
-                            !a.Uri.StartsWith(Program.Origin)) { a.Cancel = true; OpenOutside(a.Uri); }
+                            !a.Uri.StartsWith(Program.Origin + "/")) { a.Cancel = true; OpenOutside(a.Uri); }
                     };
                     // Intercepte aussi les fichiers locaux : on les sert nous-mêmes, avec plages d'octets.
                     core.AddWebResourceRequestedFilter(Program.Origin + "/local/*", CoreWebView2WebResourceContext.All);
@@ -103,7 +103,7 @@ namespace Trame
                     core.PermissionRequested += (o, a) =>
                     {
                         if (a.PermissionKind == CoreWebView2PermissionKind.Microphone &&
-                            a.Uri.StartsWith(Program.Origin))
+                            a.Uri.StartsWith(Program.Origin + "/"))
                             a.State = CoreWebView2PermissionState.Allow;
                     };
 

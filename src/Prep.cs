@@ -147,14 +147,14 @@ namespace Trame {
       using (Process p = Process.Start(si)) {
         // basse priorité : ce qui a du CPU dispo, sinon rien — le cinéma passe avant
         p.PriorityClass = ProcessPriorityClass.BelowNormal;
-        // Stderr is drained asynchronously while stdout is read synchronously, so neither pipe can
-        // fill up while the other is being read.
+        // Both pipes are drained asynchronously, so neither can fill up and the wait below keeps its
+        // timeout even when the process never exits.
         Task<string> errTask = p.StandardError.ReadToEndAsync();
-        string outS = p.StandardOutput.ReadToEnd();
+        Task<string> outTask = p.StandardOutput.ReadToEndAsync();
         if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } throw new Exception("délai dépassé"); }
         // A non-zero exit turns the first 300 characters of stderr into the exception message.
         if (p.ExitCode != 0) throw new Exception(errTask.Result.Length > 300 ? errTask.Result.Substring(0, 300) : errTask.Result);
-        return outS;
+        return outTask.Result;
       }
     }
 
@@ -241,7 +241,8 @@ namespace Trame {
         // The set keeps a path from being queued twice while it waits or runs. Work removes it in
         // its finally block.
         if (queued.Add(path)) queue.Enqueue(path);
-        // A single worker drains the queue, and a new one starts only when none is alive.
+        // A single worker drains the queue. It clears its slot under the lock as it finds the queue
+        // empty, so a path queued after that starts a new one.
         if (worker == null || !worker.IsAlive) {
           worker = new Thread(Work) { IsBackground = true, Priority = ThreadPriority.BelowNormal };
           worker.Start();
@@ -252,7 +253,7 @@ namespace Trame {
 
     private static void Work() {
       while (true) {
-        string path; lock (gate) { if (queue.Count == 0) break; path = queue.Dequeue(); }
+        string path; lock (gate) { if (queue.Count == 0) { worker = null; break; } path = queue.Dequeue(); }
         string key = Library.KeyOf(path);
         try { PrepareOne(path, key); }
         catch (Exception e) { try { Directory.CreateDirectory(Folder(key)); File.WriteAllText(Path.Combine(Folder(key), "erreur.txt"), e.Message); } catch { } }
@@ -295,7 +296,8 @@ namespace Trame {
           // Keeping only letters and digits makes the tag a single token on the command line. An
           // empty result becomes "und".
           string langArg = new string(a.Lang.Where(char.IsLetterOrDigit).ToArray());
-          Run(Ffmpeg, "-y -hide_banner -loglevel error -i \"" + path + "\" -map 0:v:0 -map 0:a:" + a.Index
+          // 0:V passes over cover art, as Probe does, so the copied video is the one it found.
+          Run(Ffmpeg, "-y -hide_banner -loglevel error -i \"" + path + "\" -map 0:V:0 -map 0:a:" + a.Index
                       + " -c:v copy " + audioOpt + " -sn -dn -movflags +faststart"
                       + " -metadata:s:a:0 language=" + (langArg.Length > 0 ? langArg : "und")
                       + " \"" + tmp + "\"", 4 * 3600 * 1000);
