@@ -200,6 +200,14 @@ namespace Trame.Tests
             return Wait(mark, match);
         }
 
+        /// <summary>Une action jouée dans la fenêtre commune avec l'origine par défaut de Trame ; sa dernière ligne.</summary>
+        public static string PlayAtDefaultOrigin(string action, Func<string, bool> match)
+        {
+            string origin = Program.Origin;
+            try { Program.Origin = "https://portail.example"; return Play(Window, action, match).Last(); }
+            finally { Program.Origin = origin; }
+        }
+
         /// <summary>Une requête de la page vers ORIGIN/local/KEY : la réponse imprimée, jusqu'à son nombre d'octets.</summary>
         public static string[] Get(string key, string range = "")
         {

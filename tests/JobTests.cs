@@ -86,13 +86,7 @@ namespace Trame.Tests
             Assert.Equal("cancelled http://ailleurs.example/film", Play(Window, "navigate http://ailleurs.example/film", l => l.EndsWith("/film")).Last());
             Assert.Equal("new window handled https://ailleurs.example/", Play(Window, "open https://ailleurs.example/", l => l.StartsWith("new window")).Last());
             Assert.Equal("navigated " + Program.Origin + "/films", Play(Window, "navigate " + Program.Origin + "/films", l => l.EndsWith("/films")).Last());
-            string origin = Program.Origin;
-            try
-            {
-                Program.Origin = "https://portail.example";
-                Assert.Equal("cancelled https://portail.example.net/film", Play(Window, "navigate https://portail.example.net/film", l => l.EndsWith("/film")).Last());
-            }
-            finally { Program.Origin = origin; }
+            Assert.Equal("cancelled https://portail.example.net/film", PlayAtDefaultOrigin("navigate https://portail.example.net/film", l => l.EndsWith("/film")));
         }
 
         [Fact]
@@ -100,13 +94,7 @@ namespace Trame.Tests
         {
             Assert.Equal("microphone Allow " + Program.Origin + "/salon", Play(Window, "microphone " + Program.Origin + "/salon", l => l.StartsWith("microphone")).Last());
             Assert.Equal("microphone Default https://ailleurs.example/", Play(Window, "microphone https://ailleurs.example/", l => l.StartsWith("microphone")).Last());
-            string origin = Program.Origin;
-            try
-            {
-                Program.Origin = "https://portail.example";
-                Assert.Equal("microphone Default https://portail.example.net/", Play(Window, "microphone https://portail.example.net/", l => l.StartsWith("microphone")).Last());
-            }
-            finally { Program.Origin = origin; }
+            Assert.Equal("microphone Default https://portail.example.net/", PlayAtDefaultOrigin("microphone https://portail.example.net/", l => l.StartsWith("microphone")));
         }
 
         [Fact]
