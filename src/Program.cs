@@ -101,7 +101,7 @@ namespace Trame
         public static void Remove(string key) { lock (gate) { Load(); map.Remove(key); Save(); } }
 
         /// <summary>Extension du fichier reçu, d'après le type annoncé par la page.</summary>
-        static string Ext2(string mime)
+        static string ExtOf(string mime)
         {
             switch (mime) { case "video/webm": return ".webm"; case "video/x-matroska": return ".mkv"; case "video/quicktime": return ".mov"; case "video/x-msvideo": return ".avi"; default: return ".mp4"; }
         }
@@ -135,7 +135,7 @@ namespace Trame
         public static void StoreDone(string key, long size, string mime)
         {
             string partPath = PartPath(key);
-            string final = Path.Combine(CopiesDir, key + Ext2(mime));
+            string final = Path.Combine(CopiesDir, key + ExtOf(mime));
             if (new FileInfo(partPath).Length != size) throw new Exception("Copie incomplète");
             if (File.Exists(final)) File.Delete(final);
             File.Move(partPath, final);
