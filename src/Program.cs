@@ -292,15 +292,15 @@ namespace Trame
                         while ((n = src.Read(buf, 0, buf.Length)) > 0) { dst.Write(buf, 0, n); Interlocked.Add(ref got, n); }
                     }
                     if (total > 0 && got != total) throw new Exception("Téléchargement incomplet");
-                    string ext = Path.Combine(tmp, "zip");
-                    ZipFile.ExtractToDirectory(zip, ext);
+                    string unzipDir = Path.Combine(tmp, "zip");
+                    ZipFile.ExtractToDirectory(zip, unzipDir);
                     // Trame.exe peut se trouver dans un sous-dossier du zip.
-                    string exe = Directory.GetFiles(ext, "Trame.exe", SearchOption.AllDirectories).FirstOrDefault();
+                    string exe = Directory.GetFiles(unzipDir, "Trame.exe", SearchOption.AllDirectories).FirstOrDefault();
                     if (exe == null) throw new Exception("Le fichier téléchargé ne contient pas Trame");
-                    string src2 = Path.GetDirectoryName(exe), dst2 = Application.StartupPath;
+                    string newDir = Path.GetDirectoryName(exe), appDir = Application.StartupPath;
                     // Le zip téléchargé transmet la marque « provenant d'Internet » à ses fichiers, et Windows peut alors
                     // bloquer leur chargement : les marques sont retirées avant la copie.
-                    foreach (string f in Directory.GetFiles(src2)) { try { File.Delete(f + ":Zone.Identifier"); } catch { } }
+                    foreach (string f in Directory.GetFiles(newDir)) { try { File.Delete(f + ":Zone.Identifier"); } catch { } }
                     // Le script survit à l'exécutable et recopie ce qui a été téléchargé, après avoir attendu que Trame ait disparu.
                     string log = Path.Combine(Program.DataDir, "erreurs.log");
                     string cmd = Path.Combine(tmp, "maj.cmd");
@@ -308,11 +308,11 @@ namespace Trame
                         "@echo off\r\nset N=0\r\n:attente\r\n" +
                         "tasklist /FI \"PID eq " + Process.GetCurrentProcess().Id + "\" | find \"" + Process.GetCurrentProcess().Id + "\" >nul && (timeout /t 1 >nul & set /a N+=1 & if %N% LSS 30 goto attente)\r\n" +
                         // Plusieurs tentatives : l'exe peut rester verrouillé un moment (antivirus).
-                        "set N=0\r\n:copie\r\ncopy /Y \"" + src2 + "\\*.exe\" \"" + dst2 + "\\\" >nul && copy /Y \"" + src2 + "\\*.dll\" \"" + dst2 + "\\\" >nul && goto fin\r\n" +
+                        "set N=0\r\n:copie\r\ncopy /Y \"" + newDir + "\\*.exe\" \"" + appDir + "\\\" >nul && copy /Y \"" + newDir + "\\*.dll\" \"" + appDir + "\\\" >nul && goto fin\r\n" +
                         "set /a N+=1\r\nif %N% LSS 15 (timeout /t 2 >nul & goto copie)\r\n" +
-                        "echo %date% %time%  mise a jour : copie impossible vers " + dst2 + " >> \"" + log + "\"\r\n" +
-                        ":fin\r\ncopy /Y \"" + src2 + "\\*.cmd\" \"" + dst2 + "\\\" >nul 2>&1\r\n" +
-                        "start \"\" \"" + Path.Combine(dst2, "Trame.exe") + "\"" + (Program.Profile.Length > 0 ? " --profile=" + Program.Profile : "") + (Program.Origin != "https://portail.example" ? " \"--url=" + Program.Origin.Replace("\"", "").Replace("%", "%%") + "\"" : "") + "\r\n",
+                        "echo %date% %time%  mise a jour : copie impossible vers " + appDir + " >> \"" + log + "\"\r\n" +
+                        ":fin\r\ncopy /Y \"" + newDir + "\\*.cmd\" \"" + appDir + "\\\" >nul 2>&1\r\n" +
+                        "start \"\" \"" + Path.Combine(appDir, "Trame.exe") + "\"" + (Program.Profile.Length > 0 ? " --profile=" + Program.Profile : "") + (Program.Origin != "https://portail.example" ? " \"--url=" + Program.Origin.Replace("\"", "").Replace("%", "%%") + "\"" : "") + "\r\n",
                         new UTF8Encoding(false));
                     state = "install";
                     Process.Start(new ProcessStartInfo("cmd.exe", "/c \"\"" + cmd + "\"\"") { CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden });
