@@ -208,10 +208,10 @@ namespace Trame {
     private static bool NeedsPrep(string path, Info i) {
       string ext = Path.GetExtension(path).ToLowerInvariant();
       // This is true when at least one audio track's codec is not in OkAudio.
-      bool audioOk = i.Audio.Any(a => !OkAudio.Contains(a.Codec));
-      bool subsOk = i.Subs.Any(s => TextSubs.Contains(s.Codec));
+      bool audioToConvert = i.Audio.Any(a => !OkAudio.Contains(a.Codec));
+      bool subsToExtract = i.Subs.Any(s => TextSubs.Contains(s.Codec));
       // le navigateur ne lit pas ces conteneurs-là : sans préparation pas de lecture
-      return i.Audio.Count > 1 || audioOk || subsOk || ext == ".mkv" || ext == ".avi" || ext == ".mov";
+      return i.Audio.Count > 1 || audioToConvert || subsToExtract || ext == ".mkv" || ext == ".avi" || ext == ".mov";
     }
 
     public static List<Dictionary<string, object>> Prepared(string key) {
