@@ -424,9 +424,9 @@ namespace Trame
         {
             var core = web.CoreWebView2;
             if (core == null) return;
-            var env = new Dictionary<string, object>();
-            env["id"] = id; env["ok"] = ok; env["result"] = result; env["error"] = error;
-            core.PostWebMessageAsString(json.Serialize(env));
+            var envelope = new Dictionary<string, object>();
+            envelope["id"] = id; envelope["ok"] = ok; envelope["result"] = result; envelope["error"] = error;
+            core.PostWebMessageAsString(json.Serialize(envelope));
         }
 
         [DllImport("dwmapi.dll")]
