@@ -83,7 +83,7 @@ namespace Trame
                     core.Settings.AreDevToolsEnabled = false;
                     core.Settings.IsStatusBarEnabled = false;
                     core.Settings.AreDefaultContextMenusEnabled = false;
-                    core.Settings.UserAgent += " BelTVApp/1.6.0 (Windows)";
+                    core.Settings.UserAgent += " BelTVApp/" + Program.Version + " (Windows)";
 
                     core.ContainsFullScreenElementChanged += (o, a) => SetFullscreen(core.ContainsFullScreenElement);
                     core.DocumentTitleChanged += (o, a) => Text = string.IsNullOrEmpty(core.DocumentTitle) ? "Trame" : core.DocumentTitle;
@@ -285,7 +285,7 @@ namespace Trame
             switch (cmd)
             {
                 case "info":
-                    Reply(id, true, new Dictionary<string, object> { { "platform", "windows" }, { "version", "1.6.0" }, { "update", true }, { "serverService", false } }, null);
+                    Reply(id, true, new Dictionary<string, object> { { "platform", "windows" }, { "version", Program.Version }, { "update", true }, { "serverService", false } }, null);
                     break;
                 case "update":
                 {

@@ -21,7 +21,7 @@ namespace Trame {
   // Le fichier source n'est jamais retouché. ffmpeg et ffprobe sont téléchargés
   // une fois ; s'ils manquent, les films ne sont juste pas préparés.
   internal static class Prep {
-    private static readonly JavaScriptSerializer json = new JavaScriptSerializer() { MaxJsonLength = 2147483647 };
+    private static readonly JavaScriptSerializer json = new JavaScriptSerializer() { MaxJsonLength = int.MaxValue };
     private static readonly object gate = new object();
     private static readonly Queue<string> queue = new Queue<string>();      // chemins source
     private static readonly HashSet<string> queued = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
